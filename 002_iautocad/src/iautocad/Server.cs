@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using System.IO;
 using System.Drawing.Imaging;
 using System.Web.Script.Serialization;
@@ -190,6 +191,17 @@ namespace iautocad
                         doc.Database.SaveAs(data.args[0].ToString(), true, DwgVersion.AC1032, doc.Database.SecurityParameters);
                         break;
                     case "import_file":
+                        using (doc.LockDocument())
+                        using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+                        {
+                            string xrefPath = data.args[0].ToString();
+                            ObjectId xrefId = doc.Database.AttachXref(xrefPath, Path.GetFileNameWithoutExtension(xrefPath));
+                            BlockTableRecord space = (BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
+                            BlockReference xref = new BlockReference(Point3d.Origin, xrefId);
+                            space.AppendEntity(xref);
+                            tr.AddNewlyCreatedDBObject(xref, true);
+                            tr.Commit();
+                        }
                         break;
                 }
 
