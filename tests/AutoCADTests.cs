@@ -60,25 +60,18 @@ namespace Tests
         [Fact]
         public void TabComesWithTheRibbonAndAgainAfterAWorkspaceSwitch()
         {
-            string[] texts = { "Todo list", "Link/Embed", "Settings", "Save as version", "Publish", "About", "Logout" };
-            Assert.Equal(texts, TabButtons().Select(b => b.Text));
+            Assert.Equal(Menu.Texts, TabButtons().Select(b => b.Text));
             var commands = typeof(MyCommands).GetMethods().Select(m => m.GetCustomAttributes(typeof(CommandMethodAttribute), false).Cast<CommandMethodAttribute>().SingleOrDefault())
                 .Where(c => c != null).Select(c => c.GroupName + "." + c.GlobalName);
             Assert.All(TabButtons(), b => Assert.Contains((string)b.CommandParameter, commands));
 
             ComponentManager.Ribbon.Tabs.Remove(OurTabs()[0]);
             UiThread.Invoke(() => AcadApplication.SetSystemVariable("WSCURRENT", "Drafting"));
-            Assert.Equal(texts, TabButtons().Select(b => b.Text));
+            Assert.Equal(Menu.Texts, TabButtons().Select(b => b.Text));
         }
 
         [Theory]
-        [InlineData("Todo list", "menu_todolist")]
-        [InlineData("Link/Embed", "menu_browser")]
-        [InlineData("Settings", "menu_settings")]
-        [InlineData("Save as version", "menu_createreport")]
-        [InlineData("Publish", "menu_publish")]
-        [InlineData("About", "menu_about")]
-        [InlineData("Logout", "menu_logout")]
+        [MemberData(nameof(Menu.Requests), MemberType = typeof(Menu))]
         public void ButtonAndTypedCommandSendCheckThenTheMenuRequest(string text, string function)
         {
             using (var companion = new Companion(GlobalVar.CLIENT_PORT))

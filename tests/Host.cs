@@ -8,12 +8,30 @@ using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Xunit;
 
 // The plug-ins' ports are fixed and their listeners' stop flags static: one test at a time.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
+    // Both plug-ins' ribbon buttons, in their order, and the menu request each sends.
+    static class Menu
+    {
+        public static readonly string[] Texts = { "Todo list", "Link/Embed", "Settings", "Save as version", "Publish", "About", "Logout" };
+        static readonly string[] functions = { "menu_todolist", "menu_browser", "menu_settings", "menu_createreport", "menu_publish", "menu_about", "menu_logout" };
+
+        public static TheoryData<string, string> Requests
+        {
+            get
+            {
+                var data = new TheoryData<string, string>();
+                for (int i = 0; i < Texts.Length; i++) data.Add(Texts[i], functions[i]);
+                return data;
+            }
+        }
+    }
+
     // The host's UI thread, running a message loop as the host's main window does.
     static class UiThread
     {

@@ -65,8 +65,7 @@ namespace Tests
             Assert.Equal(new[] { GlobalVar.TAB_TITLE }, host.Ribbon.Tabs);
             RibbonPanel panel = Assert.Single(host.Ribbon.Panels);
             Assert.Equal((GlobalVar.TAB_TITLE, GlobalVar.RIBBON_TITLE), (panel.TabName, panel.Name));
-            Assert.Equal(new[] { "Todo list", "Link/Embed", "Settings", "Save as version", "Publish", "About", "Logout" },
-                panel.Buttons.Select(b => b.Text));
+            Assert.Equal(Menu.Texts, panel.Buttons.Select(b => b.Text));
             var assembly = typeof(Tentaculo).Assembly;
             foreach (PushButtonData button in panel.Buttons)
             {
@@ -91,13 +90,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("Todo list", "menu_todolist")]
-        [InlineData("Link/Embed", "menu_browser")]
-        [InlineData("Settings", "menu_settings")]
-        [InlineData("Save as version", "menu_createreport")]
-        [InlineData("Publish", "menu_publish")]
-        [InlineData("About", "menu_about")]
-        [InlineData("Logout", "menu_logout")]
+        [MemberData(nameof(Menu.Requests), MemberType = typeof(Menu))]
         public void ButtonSendsCheckThenItsMenuRequest(string text, string function)
         {
             using (var companion = new Companion(GlobalVar.CLIENT_PORT))

@@ -29,14 +29,10 @@ namespace Autodesk.AutoCAD.Runtime
         {
             GroupName = group;
             GlobalName = globalName;
-            LocalizedNameId = localizedNameId;
-            Flags = flags;
         }
 
         public string GroupName { get; }
         public string GlobalName { get; }
-        public string LocalizedNameId { get; }
-        public CommandFlags Flags { get; }
     }
 }
 
@@ -44,18 +40,7 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public struct Point3d
     {
-        public Point3d(double x, double y, double z)
-        {
-            X = x;
-            Y = y;
-            Z = z;
-        }
-
-        public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
-
-        public static Point3d Origin => new Point3d(0, 0, 0);
+        public static Point3d Origin => new Point3d();
     }
 }
 
@@ -102,14 +87,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class BlockReference : Entity
     {
-        public BlockReference(Point3d position, ObjectId blockTableRecord)
-        {
-            Position = position;
-            BlockTableRecord = blockTableRecord;
-        }
-
-        public Point3d Position { get; }
-        public ObjectId BlockTableRecord { get; }
+        public BlockReference(Point3d position, ObjectId blockTableRecord) { }
     }
 
     public class Transaction : IDisposable

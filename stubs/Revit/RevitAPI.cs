@@ -15,9 +15,7 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }
 
@@ -153,9 +151,7 @@ namespace Autodesk.Revit.DB
 
     public class RevitLinkOptions
     {
-        public RevitLinkOptions(bool isAttached) { IsAttached = isAttached; }
-
-        public bool IsAttached { get; }
+        public RevitLinkOptions(bool isAttached) { }
     }
 
     public class LinkLoadResult
