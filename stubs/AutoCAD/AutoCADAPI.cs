@@ -76,13 +76,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class BlockTableRecord : DBObject
     {
-        internal readonly List<Entity> Entities = new List<Entity>();
-
-        public ObjectId AppendEntity(Entity entity)
-        {
-            Entities.Add(entity);
-            return new ObjectId(entity);
-        }
+        public ObjectId AppendEntity(Entity entity) => new ObjectId(entity);
     }
 
     public class BlockReference : Entity
