@@ -12,17 +12,20 @@ using AcadApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Tests
 {
-    // Loads the plug-in once per run before the ribbon is up, then brings the ribbon up,
-    // as AutoCAD may; a broken shutdown fails the run.
+    // Loads the plug-in once per run with no drawing open and before the ribbon is up, then
+    // brings the ribbon up and starts a drawing, as AutoCAD may; a broken shutdown fails the run.
     public sealed class AutoCADHost : IDisposable
     {
         readonly IExtensionApplication plugin = new iautocad.Tentaculo();
 
         public AutoCADHost()
         {
+            var documents = AcadApplication.DocumentManager;
+            documents.MdiActiveDocument.CloseAndDiscard();
             // Under Mono a user-level variable reads null: the companion start shows why.
             using (new MessageBoxes(DialogResult.OK)) UiThread.Invoke(plugin.Initialize);
             UiThread.Invoke(ComponentManager.ShowRibbon);
+            documents.MdiActiveDocument = documents.Add("acad.dwt");
         }
 
         public void Dispose()
@@ -121,7 +124,8 @@ namespace Tests
             using (var boxes = new MessageBoxes(DialogResult.OK))
             {
                 Assert.Equal(("open_file", null), Request("open_file", Path.Combine(dir, "missing.dwg")));
-                Assert.Equal(new[] { "Tentaculo" }, boxes.Captions);
+                Assert.Equal(new object[] { false }, Request("save_file", Path.Combine(dir, "missing", "c.dwg")).args.ToArray());
+                Assert.Equal(new[] { "Tentaculo", "Tentaculo" }, boxes.Captions);
             }
             Request("open_file", saved);
             Assert.Equal(new object[] { saved }, Request("file_name").args.ToArray());
@@ -154,6 +158,8 @@ namespace Tests
         public void ScreenshotWritesAnImageOfTheActiveDrawing()
         {
             string image = Path.Combine(dir, "shot.png");
+            using (new MessageBoxes(DialogResult.OK))
+                Assert.Equal(new object[] { false }, Request("screenshot", Path.Combine(dir, "missing", "shot.png")).args.ToArray());
             Assert.Equal(new object[] { true }, Request("screenshot", image).args.ToArray());
             using (var shot = Image.FromFile(image))
                 Assert.Equal((new Size(800, 600), System.Drawing.Imaging.ImageFormat.Png), (shot.Size, shot.RawFormat));

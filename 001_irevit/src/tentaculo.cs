@@ -319,7 +319,7 @@ namespace irevit
                     myCompleteMessage.Append(
                         Encoding.UTF8.GetString(buffer, 0, numberOfBytesReceived));
                 }
-                while (socket.Available > 0);
+                while (numberOfBytesReceived > 0);
 
                 result = myCompleteMessage.ToString();
 
@@ -328,6 +328,7 @@ namespace irevit
             }
             catch (Exception e)
             {
+                socket.Close();
                 StartPython();
                 TaskDialog.Show("Tentaculo", e.Message);
             }
@@ -436,8 +437,15 @@ namespace irevit
             StateObject state = (StateObject)ar.AsyncState;
             Socket handler = state.workSocket;
 
-            // Read data from the client socket.
-            int bytesRead = handler.EndReceive(ar);
+            // Read data from the client socket; a reset connection reads nothing.
+            int bytesRead = 0;
+            try
+            {
+                bytesRead = handler.EndReceive(ar);
+            }
+            catch (SocketException)
+            {
+            }
 
             if (bytesRead > 0)
             {
@@ -470,6 +478,10 @@ namespace irevit
                         callback: new AsyncCallback(ReadCallback),
                         state: state);
                 }
+            }
+            else
+            {
+                handler.Close();
             }
         }
 
@@ -606,7 +618,10 @@ namespace irevit
                         break;
                     case "import_file":
                         if (doc != null)
+                        using (Transaction transaction = new Transaction(doc, "Link file"))
                         {
+                            transaction.Start();
+
                             ModelPath modelPath =
                                 ModelPathUtils.ConvertUserVisiblePathToModelPath(
                                     data.args[0].ToString());
@@ -618,6 +633,8 @@ namespace irevit
                                 RevitLinkType.Create(doc, modelPath, importOption);
 
                             RevitLinkInstance.Create(doc, linkResult.ElementId);
+
+                            transaction.Commit();
                         }
                         break;
                 }

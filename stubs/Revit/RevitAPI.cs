@@ -95,6 +95,15 @@ namespace Autodesk.Revit.DB
 
         internal Document(Application application) { Application = application; }
 
+        internal Transaction OpenTransaction { get; set; }
+
+        // As in Revit, the model changes only inside a started transaction.
+        internal void Modify()
+        {
+            if (OpenTransaction == null)
+                throw new InvalidOperationException("Attempt to modify the model outside of transaction.");
+        }
+
         public string PathName { get; private set; } = "";
 
         public bool IsModified { get; internal set; }
@@ -134,6 +143,35 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    // Rolls back the links made since Start unless committed.
+    public class Transaction : IDisposable
+    {
+        private readonly Document document;
+        private int linkTypes, links;
+
+        public Transaction(Document document, string name) { this.document = document; }
+
+        public void Start()
+        {
+            linkTypes = document.LinkTypes.Count;
+            links = document.Links.Count;
+            document.OpenTransaction = this;
+        }
+
+        public void Commit()
+        {
+            document.OpenTransaction = null;
+        }
+
+        public void Dispose()
+        {
+            if (document.OpenTransaction != this) return;
+            document.LinkTypes.RemoveRange(linkTypes, document.LinkTypes.Count - linkTypes);
+            document.Links.RemoveRange(links, document.Links.Count - links);
+            document.OpenTransaction = null;
+        }
+    }
+
     public class ModelPath
     {
         internal ModelPath(string path) { Path = path; }
@@ -165,6 +203,7 @@ namespace Autodesk.Revit.DB
         {
             if (!File.Exists(path.Path))
                 throw new FileNotFoundException($"{path.Path} was not found");
+            document.Modify();
             document.LinkTypes.Add(path.Path);
             return new LinkLoadResult { ElementId = new ElementId(document.LinkTypes.Count - 1) };
         }
@@ -174,6 +213,7 @@ namespace Autodesk.Revit.DB
     {
         public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
         {
+            document.Modify();
             document.Links.Add(document.LinkTypes[revitLinkTypeId.IntegerValue]);
             document.IsModified = true;
             return new RevitLinkInstance();

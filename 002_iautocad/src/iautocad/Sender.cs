@@ -108,13 +108,14 @@ namespace iautocad
                     read = sender.Receive(buffer, buffer.Length, SocketFlags.None);
                     response.Append(Encoding.UTF8.GetString(buffer, 0, read));
                 }
-                while (sender.Available > 0);
+                while (read > 0);
                 rspData = response.ToString();
                 sender.Shutdown(SocketShutdown.Both);
                 sender.Close();
             }
             catch (Exception ex)
             {
+                sender.Close();
                 StartPython();
                 MessageBox.Show($"Exception in {GlobalVar.GetCurrentMethod()} : {ex.Message}", "Tentaculo");
             }

@@ -95,8 +95,15 @@ namespace iautocad
             StateObject state = (StateObject)ar.AsyncState;
             Socket handler = state.workSocket;
 
-            // Read data from the client socket.   
-            int read = handler.EndReceive(ar);
+            // Read data from the client socket; a reset connection reads nothing.   
+            int read = 0;
+            try
+            {
+                read = handler.EndReceive(ar);
+            }
+            catch (SocketException)
+            {
+            }
 
             // Data was read from the client socket.  
             if (read > 0)
@@ -126,6 +133,10 @@ namespace iautocad
                 {
                     handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), state);
                 }
+            }
+            else
+            {
+                handler.Close();
             }
         }
 
@@ -168,8 +179,9 @@ namespace iautocad
                         break;
                     case "screenshot":
                         msg.args = new object[1];
-                        msg.args[0] = true;
+                        msg.args[0] = false;
                         doc.CapturePreviewImage(800, 600).Save(data.args[0].ToString(), ImageFormat.Png);
+                        msg.args[0] = true;
                         break;
                     case "save_query":
                         msg.args = new object[1];
@@ -187,8 +199,9 @@ namespace iautocad
                         break;
                     case "save_file":
                         msg.args = new object[1];
-                        msg.args[0] = true;
+                        msg.args[0] = false;
                         doc.Database.SaveAs(data.args[0].ToString(), true, DwgVersion.AC1032, doc.Database.SecurityParameters);
+                        msg.args[0] = true;
                         break;
                     case "import_file":
                         using (doc.LockDocument())

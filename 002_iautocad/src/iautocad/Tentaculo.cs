@@ -54,6 +54,7 @@ namespace iautocad
             if (!IsLoaded())
             {
                 CreateRibbonTab();
+                Application.SystemVariableChanged -= AppSystemVariableChanged;
                 Application.SystemVariableChanged += AppSystemVariableChanged;
                 return;
             }
@@ -194,7 +195,7 @@ namespace iautocad
             }
             catch (System.Exception ex)
             {
-                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(ex.Message);
+                Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(ex.Message);
             }
         }
 
