@@ -100,7 +100,6 @@ namespace iautocad
                 br1.ShowText = true;
                 br1.CommandParameter = "Cerebro.Todolist";
                 br1.CommandHandler = new RibbonCommandHandler();
-                RibbonButton b1 = br1;
 
                 RibbonButton br2 = new RibbonButton();
                 br2.Text = "Link/Embed";
@@ -108,7 +107,6 @@ namespace iautocad
                 br2.ShowText = true;
                 br2.CommandParameter = "Cerebro.Browser";
                 br2.CommandHandler = new RibbonCommandHandler();
-                RibbonButton b2 = br2;
 
                 RibbonButton br3 = new RibbonButton();
                 br3.Text = "Save as version";
@@ -116,7 +114,6 @@ namespace iautocad
                 br3.ShowText = true;
                 br3.CommandParameter = "Cerebro.Createreport";
                 br3.CommandHandler = new RibbonCommandHandler();
-                RibbonButton b3 = br3;
 
                 RibbonButton br4 = new RibbonButton();
                 br4.Text = "Publish";
@@ -124,7 +121,6 @@ namespace iautocad
                 br4.ShowText = true;
                 br4.CommandParameter = "Cerebro.Publish";
                 br4.CommandHandler = new RibbonCommandHandler();
-                RibbonButton b4 = br4;
                 RibbonButton br5 = new RibbonButton();
 
                 br5.Text = "Logout";
@@ -133,7 +129,6 @@ namespace iautocad
                 br5.Size = RibbonItemSize.Large;
                 br5.CommandParameter = "Cerebro.Logout";
                 br5.CommandHandler = new RibbonCommandHandler();
-                RibbonButton b5 = br5;
 
                 RibbonButton br6 = new RibbonButton();
                 br6.Text = "Settings";
@@ -141,7 +136,6 @@ namespace iautocad
                 br6.ShowText = true;
                 br6.CommandParameter = "Cerebro.Settings";
                 br6.CommandHandler = new RibbonCommandHandler();
-                RibbonButton b6 = br6;
 
                 RibbonButton br7 = new RibbonButton();
                 br7.Text = "About";
@@ -149,15 +143,14 @@ namespace iautocad
                 br7.ShowText = true;
                 br7.CommandParameter = "Cerebro.About";
                 br7.CommandHandler = new RibbonCommandHandler();
-                RibbonButton b7 = br7;
 
                 RibbonRowPanel rrp1 = new RibbonRowPanel();
 
-                rrp1.Items.Add(b1);
+                rrp1.Items.Add(br1);
                 rrp1.Items.Add(new RibbonRowBreak());
-                rrp1.Items.Add(b2);
+                rrp1.Items.Add(br2);
                 rrp1.Items.Add(new RibbonRowBreak());
-                rrp1.Items.Add(b6);
+                rrp1.Items.Add(br6);
 
 
                 rrp1.Items.Add(new RibbonRowBreak());
@@ -165,28 +158,28 @@ namespace iautocad
 
                 RibbonRowPanel rrp2 = new RibbonRowPanel();
 
-                rrp2.Items.Add(b3);
+                rrp2.Items.Add(br3);
                 rrp2.Items.Add(new RibbonRowBreak());
-                rrp2.Items.Add(b4);
+                rrp2.Items.Add(br4);
                 rrp2.Items.Add(new RibbonRowBreak());
-                rrp2.Items.Add(b7);
+                rrp2.Items.Add(br7);
 
                 rrp2.Items.Add(new RibbonRowBreak());
                 
 
                 Autodesk.Windows.RibbonPanelSource bsiSource = new Autodesk.Windows.RibbonPanelSource();
-                bsiSource.Title = "Tentaculo";
+                bsiSource.Title = GlobalVar.RIBBON_TITLE;
 
                 bsiSource.Items.Add(rrp1);
                 bsiSource.Items.Add(rrp2);
-                bsiSource.Items.Add(b5);
+                bsiSource.Items.Add(br5);
 
                 RibbonPanel bsiPanel = new RibbonPanel();
                 bsiPanel.Source = bsiSource;
 
                 RibbonTab bsiRibbonTab = new RibbonTab();
-                bsiRibbonTab.Title = "Cerebro";
-                bsiRibbonTab.Id = "cerebro_tentaculo";
+                bsiRibbonTab.Title = GlobalVar.TAB_TITLE;
+                bsiRibbonTab.Id = GlobalVar.RIBBON_ID;
 
                 bsiRibbonTab.Panels.Add(bsiPanel);
                 ribbon.Tabs.Add(bsiRibbonTab);
@@ -211,8 +204,6 @@ namespace iautocad
 
             public void Execute(object parameter)
             {
-                Document acDoc = Application.DocumentManager.MdiActiveDocument;
-
                 if (parameter is RibbonButton)
                 {
                     RibbonButton b = parameter as RibbonButton;
