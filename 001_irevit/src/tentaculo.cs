@@ -656,8 +656,7 @@ namespace irevit
 
             try
             {
-                MessageObject receiveData = new MessageObject();
-                receiveData = serializer.Deserialize<MessageObject>(message);
+                MessageObject receiveData = serializer.Deserialize<MessageObject>(message);
 
                 serializedResult = serializer.Serialize(HandleData(receiveData));
             }

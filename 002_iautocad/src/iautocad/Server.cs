@@ -233,8 +233,7 @@ namespace iautocad
             string rsp = String.Empty;
             try
             {
-                MessageObject msg = new MessageObject();
-                msg = serializer.Deserialize<MessageObject>(message);
+                MessageObject msg = serializer.Deserialize<MessageObject>(message);
                 rsp = serializer.Serialize(HandleData(msg));
             }
             catch (Exception ex)
