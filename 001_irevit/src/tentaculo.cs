@@ -534,7 +534,7 @@ namespace irevit
                             else
                             {
                                 Document dummyDoc = Tentaculo.uiApp.Application.NewProjectDocument(
-                                    templateFile: UnitSystem.Imperial);
+                                    unitSystem: UnitSystem.Imperial);
 
                                 dummyDoc.SaveAs(
                                     pathName: Path.Combine(
@@ -550,7 +550,7 @@ namespace irevit
                         break;
                     case "create_file":
                         var createDoc = Tentaculo.uiApp.Application.NewProjectDocument(
-                            templateFile: UnitSystem.Imperial);
+                            unitSystem: UnitSystem.Imperial);
 
                         createDoc.SaveAs(
                             pathName: data.args[0].ToString(),

@@ -37,7 +37,7 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string VersionNumber { get; }
 
-        public Document NewProjectDocument(UnitSystem templateFile)
+        public Document NewProjectDocument(UnitSystem unitSystem)
         {
             return Open(new Document(this));
         }
